@@ -1,6 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 // The tests share the working folder (updater.ini, the settings file) and the static Config and Logger.
@@ -13,9 +19,21 @@ namespace VersionCompliance.Tests
     /// </summary>
     public class VersionComplianceTests
     {
+        private const string WarnMessage = "Your version of zenbeRex Router is 1 major revision out of date.  Please update to the latest version.";
+
+        private const string FailMessage = "*** Your version of zenbeRex Router is more than 1 major revision out of date and is being disabled. Please update to the latest version. ***";
+
         static VersionComplianceTests()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            // Under Mono the settings file's Windows path is a file of that whole name in the working folder.
+            File.Copy("zenberex_router_config.json", @"c:\ProgramData\zenbeRex Router\zenberex_router_config.json", true);
+            // Mono writes event log entries as files in this folder; Windows ignores the variable.
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + NewTempFolder());
+            if (Directory.Exists("logs"))
+            {
+                Directory.Delete("logs", true);
+            }
         }
 
         [Fact]
@@ -43,6 +61,94 @@ namespace VersionCompliance.Tests
             WriteUpdaterIni("http://127.0.0.1:1/version.ini", Directory.CreateDirectory(Path.Combine(NewTempFolder(), "app")).FullName, "5.1");
 
             Assert.Equal("not found", new VersionCompliance().GetServiceVersion());
+        }
+
+        [Fact]
+        public void ConfigInit_ParsesSettingsFile()
+        {
+            Config.Init();
+
+            Assert.True(Config.EnableEventLog);
+            Assert.Equal(3, Config.LogLevel);
+            Assert.Equal("logs", Config.SystemLogFolder);
+        }
+
+        [Theory]
+        [InlineData("Name=router\r\nVersion=5.9.1\r\n", "OK")]
+        [InlineData("ProductVersion=4.0\n", "OK")]
+        [InlineData("Name=router\n", null)]
+        public void CheckVersionCompliance_ReturnsOkOrNull(string remoteText, string expected)
+        {
+            Assert.Equal(expected, CheckAgainst(remoteText));
+        }
+
+        [Fact]
+        public void CheckVersionCompliance_WarnsOneMajorAhead_InSystemLogAndEventLog()
+        {
+            Assert.Equal("WARN", CheckAgainst("Version=6.0.0"));
+
+            Assert.Contains("WARN|System|", ReadSystemLog());
+            Assert.Contains(WarnMessage, ReadSystemLog());
+            var entries = new EventLog("Application", Environment.MachineName).Entries.Cast<EventLogEntry>();
+            Assert.Contains(entries, e => e.Source == "zenbeRex Router" && e.EntryType == EventLogEntryType.Warning && e.Message == WarnMessage);
+        }
+
+        [Fact]
+        public void CheckVersionCompliance_FailsTwoMajorsAhead_WithErrorLogged()
+        {
+            var result = CheckAgainst("Version=7.2.0");
+
+            // Mono's ServiceController.Stop throws NotImplementedException, so there FAIL comes back as ERROR.
+            Assert.Equal(Type.GetType("Mono.Runtime") != null ? "ERROR" : "FAIL", result);
+            Assert.Contains("ERROR|System|", ReadSystemLog());
+            Assert.Contains(FailMessage, ReadSystemLog());
+        }
+
+        [Fact]
+        public void CheckVersionCompliance_ReturnsError_WhenServerUnreachable()
+        {
+            WriteUpdaterIni("http://127.0.0.1:" + FreePort() + "/version.ini", "", "5.1");
+
+            Assert.Equal("ERROR", new VersionCompliance().CheckVersionCompliance());
+        }
+
+        /// <summary>
+        /// Serves the update server's version text once on 127.0.0.1 and checks an installed version 5.1 against it.
+        /// </summary>
+        private static string CheckAgainst(string remoteText)
+        {
+            var prefix = "http://127.0.0.1:" + FreePort() + "/";
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                var serve = Task.Run(() =>
+                {
+                    var context = listener.GetContext();
+                    var body = Encoding.UTF8.GetBytes(remoteText);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                });
+                WriteUpdaterIni(prefix + "version.ini", "", "5.1");
+
+                var result = new VersionCompliance().CheckVersionCompliance();
+                serve.Wait(TimeSpan.FromSeconds(10));
+                return result;
+            }
+        }
+
+        private static string ReadSystemLog()
+        {
+            return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Config.SystemLogFolder, "SystemLog.txt"));
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         private static void WriteUpdaterIni(string url, string appDir, string appVersion)
