@@ -114,6 +114,15 @@ namespace VersionCompliance
                         case (int)EfrLogLevel.Debug:
                             //Disable Trace
                             rule.DisableLoggingForLevel(LogLevel.Trace);
+                            //Log Debug
+                            //Log Info
+                            //Log Warn
+                            //Log Error
+                            //Log Fatal
+                            break;
+                        case (int)EfrLogLevel.Info:
+                            //Disable Trace
+                            rule.DisableLoggingForLevel(LogLevel.Trace);
                             //Disable Debug
                             rule.DisableLoggingForLevel(LogLevel.Debug);
                             //Log Info
@@ -121,7 +130,7 @@ namespace VersionCompliance
                             //Log Error
                             //Log Fatal
                             break;
-                        case (int)EfrLogLevel.Info:
+                        case (int)EfrLogLevel.Warn:
                             //Disable Trace
                             rule.DisableLoggingForLevel(LogLevel.Trace);
                             //Disable Debug
@@ -144,6 +153,19 @@ namespace VersionCompliance
                             //Log Error
                             //Log Fatal
                             break;
+                        case (int)EfrLogLevel.Exception:
+                            //Disable Trace
+                            rule.DisableLoggingForLevel(LogLevel.Trace);
+                            //Disable Debug
+                            rule.DisableLoggingForLevel(LogLevel.Debug);
+                            //Disable Info
+                            rule.DisableLoggingForLevel(LogLevel.Info);
+                            //Disable Warn
+                            rule.DisableLoggingForLevel(LogLevel.Warn);
+                            //Disable Error
+                            rule.DisableLoggingForLevel(LogLevel.Error);
+                            //Log Fatal
+                            break;
                         case (int)EfrLogLevel.None:
                             //Disable Trace
                             rule.DisableLoggingForLevel(LogLevel.Trace);
@@ -161,9 +183,9 @@ namespace VersionCompliance
                     }
                 }
 
-                // The logger is assigned only inside these two branches, so LogFormat must be
-                // exactly "TEXT" or "JSON", with case mattering.
-                if (Config.LogFormat == "TEXT")
+                // LogFormat is matched ignoring case; any value other than JSON writes TEXT, so the
+                // logger is always assigned.
+                if (Config.LogFormat.ToUpperInvariant() != "JSON")
                 {
                     //configurar el sistema de logs
                     var target = (FileTarget)NLog.LogManager.Configuration.FindTargetByName("SystemLog");
@@ -176,7 +198,7 @@ namespace VersionCompliance
                     NLog.LogManager.ReconfigExistingLoggers();
                     _systemLogger = NLog.LogManager.GetLogger("System");
                 }
-                if(Config.LogFormat == "JSON")
+                if(Config.LogFormat.ToUpperInvariant() == "JSON")
                 {
                     var target = (FileTarget)NLog.LogManager.Configuration.FindTargetByName("SystemLog");
                     target.FileName = Path.Combine(Config.SystemLogFolder, "SystemLog.json");

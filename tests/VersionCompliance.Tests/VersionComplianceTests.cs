@@ -93,6 +93,41 @@ namespace VersionCompliance.Tests
             Assert.Contains(entries, e => e.Source == "zenbeRex Router" && e.EntryType == EventLogEntryType.Warning && e.Message == WarnMessage);
         }
 
+        /// <summary>
+        /// Logger configures NLog once a process, so each settings file is tried in a new application domain.
+        /// </summary>
+        [Theory]
+        [InlineData(2, "TEXT", "Debug")]
+        [InlineData(3, "TEXT", "Info")]
+        [InlineData(4, "text", "Warn")]
+        [InlineData(6, "json", "Fatal")]
+        public void CheckVersionCompliance_LogsFromTheConfiguredLevel(int logLevel, string logFormat, string lowestLevel)
+        {
+            var domain = AppDomain.CreateDomain("LogLevel" + logLevel, null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("settings", File.ReadAllText("zenberex_router_config.json").Replace("\"logLevel\": 3", "\"logLevel\": " + logLevel).Replace("\"TEXT\"", "\"" + logFormat + "\""));
+                domain.DoCallBack(CheckOneMajorAheadAndReadLevels);
+
+                Assert.Equal("WARN", domain.GetData("result"));
+                var lowest = NLog.LogLevel.FromString(lowestLevel);
+                Assert.Equal(NLog.LogLevel.AllLoggingLevels.Select(level => level >= lowest), (bool[])domain.GetData("enabled"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Copy("zenberex_router_config.json", @"c:\ProgramData\zenbeRex Router\zenberex_router_config.json", true);
+            }
+        }
+
+        private static void CheckOneMajorAheadAndReadLevels()
+        {
+            File.WriteAllText(@"c:\ProgramData\zenbeRex Router\zenberex_router_config.json", (string)AppDomain.CurrentDomain.GetData("settings"));
+            AppDomain.CurrentDomain.SetData("result", CheckAgainst("Version=6.0.0"));
+            var rule = NLog.LogManager.Configuration.LoggingRules[0];
+            AppDomain.CurrentDomain.SetData("enabled", NLog.LogLevel.AllLoggingLevels.Select(rule.IsLoggingEnabledForLevel).ToArray());
+        }
+
         [Fact]
         public void CheckVersionCompliance_FailsTwoMajorsAhead_WithErrorLogged()
         {
