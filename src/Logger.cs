@@ -46,8 +46,10 @@ namespace VersionCompliance
                 {
                     // Writing under a source name can throw, for example when the source is not
                     // registered. The failure is logged to the file log instead of propagating.
-                    EventLog eventLog = new EventLog("Application", Environment.MachineName, "zenbeRex Router");
-                    eventLog.WriteEntry(message ?? "", EventLogEntryType.Warning);
+                    using (EventLog eventLog = new EventLog("Application", Environment.MachineName, "zenbeRex Router"))
+                    {
+                        eventLog.WriteEntry(message ?? "", EventLogEntryType.Warning);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -64,8 +66,10 @@ namespace VersionCompliance
             {
                 try
                 {
-                    EventLog eventLog = new EventLog("Application", Environment.MachineName, "zenbeRex Router");
-                    eventLog.WriteEntry(message ?? "", EventLogEntryType.Error);
+                    using (EventLog eventLog = new EventLog("Application", Environment.MachineName, "zenbeRex Router"))
+                    {
+                        eventLog.WriteEntry(message ?? "", EventLogEntryType.Error);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -82,8 +86,10 @@ namespace VersionCompliance
             {
                 try
                 {
-                    EventLog eventLog = new EventLog("Application", Environment.MachineName, "zenbeRex Router");
-                    eventLog.WriteEntry(message ?? "", EventLogEntryType.Error);
+                    using (EventLog eventLog = new EventLog("Application", Environment.MachineName, "zenbeRex Router"))
+                    {
+                        eventLog.WriteEntry(message ?? "", EventLogEntryType.Error);
+                    }
                 }
                 catch (Exception ex)
                 {
