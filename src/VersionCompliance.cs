@@ -168,15 +168,15 @@ namespace VersionCompliance
                 // value, which is null on the first load.
                 if (line.StartsWith("URL="))
                 {
-                    UpdateURL = line.Split('=')[1];
+                    UpdateURL = line.Split(new[] { '=' }, 2)[1];
                 }
                 if (line.StartsWith("AppDir="))
                 {
-                    AppDir = line.Split('=')[1];
+                    AppDir = line.Split(new[] { '=' }, 2)[1];
                 }
                 if (line.StartsWith("ApplicationVersion="))
                 {
-                    AppVer = line.Split('=')[1];
+                    AppVer = line.Split(new[] { '=' }, 2)[1];
                 }
                 lineNumber++;
             }
