@@ -48,8 +48,8 @@ namespace VersionCompliance
 
                 // The file must be a .NET assembly. Otherwise LoadFile throws and the message is
                 // returned.
-                var ass = Assembly.LoadFile(fileName);
-                return ass.GetName().Version.ToString();
+                var assembly = Assembly.LoadFile(fileName);
+                return assembly.GetName().Version.ToString();
 
             }
             catch (Exception ex)
