@@ -157,8 +157,6 @@ namespace VersionCompliance
                 }
             }
 
-            var lineNumber = 0;
-
             var sr = new StreamReader(iniFile);
             string line;
             while ((line = sr.ReadLine()) != null)
@@ -178,7 +176,6 @@ namespace VersionCompliance
                 {
                     AppVer = line.Split(new[] { '=' }, 2)[1];
                 }
-                lineNumber++;
             }
             sr.Close();
         }
